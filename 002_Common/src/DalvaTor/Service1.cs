@@ -14,6 +14,8 @@ using System.Xml.Serialization;
 using log4net;
 using log4net.Config;
 
+[assembly: XmlConfigurator]
+
 namespace DalvaTor
 {
      /// <summary>

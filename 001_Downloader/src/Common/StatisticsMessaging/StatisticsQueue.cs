@@ -154,7 +154,7 @@ namespace Common.StatisticsMessaging
 
                 log.Info("MSI log has been sent.");
             }
-            else if (message.FileType == UploadFileType.DotNetFrameWorkLog)
+            else if (message.FileType == UploadFileType.DotNetLog)
             {
                 // The zip sits next to the log with a .zip extension and is deleted after upload;
                 // the original log is kept.
