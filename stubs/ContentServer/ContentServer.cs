@@ -26,6 +26,7 @@ namespace Stubs
 
         private readonly HttpListener listener = new HttpListener();
         private readonly string folder;
+        private volatile bool stopped;
 
         public List<Request> Requests { get; } = new List<Request>();
 
@@ -51,13 +52,17 @@ namespace Stubs
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                while (!stopped)
                 {
                     try
                     {
                         Handle(listener.GetContext());
                     }
-                    catch (Exception) when (!listener.IsListening)
+                    catch (Exception ex) when (!stopped)
+                    {
+                        Console.Error.WriteLine(ex.Message);
+                    }
+                    catch (Exception)
                     {
                     }
                 }
@@ -66,6 +71,7 @@ namespace Stubs
 
         public void Stop()
         {
+            stopped = true;
             listener.Close();
         }
 
