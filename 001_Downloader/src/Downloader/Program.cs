@@ -99,7 +99,7 @@ namespace Downloader
                 hwid = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName + mac))).ToString();
             }
 
-            string version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
+            string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             return new Statistics(ConfigurationManager.AppSettings["StatisticsUrl"], version, "Windows", "Downloader", hwid, Guid.NewGuid().ToString(), installPath);
         }
     }

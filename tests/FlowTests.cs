@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Downloader;
+using Stubs;
+using Xunit;
+using static Tests.TestEnvironment;
+
+namespace Tests
+{
+    /// <summary>
+    /// Downloader.exe run as a user runs it, against the content server and the stand-ins.
+    /// </summary>
+    public class FlowTests
+    {
+        private const string DotNetInstaller = "NDP451-KB2858728-x86-x64-AllOS-ENU.exe";
+
+        /// <summary>
+        /// The Downloader in FOLDER/dl, its content in FOLDER/content served on the settings' port.
+        /// </summary>
+        private static string Deploy(string dotNetInstaller, int msiExitCode, out ContentServer server)
+        {
+            string folder = NewFolder();
+            string content = Directory.CreateDirectory(Path.Combine(folder, "content")).FullName;
+            string downloader = Directory.CreateDirectory(Path.Combine(folder, "dl")).FullName;
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Build("001_Downloader", "Downloader.exe"))).Where(f => !f.EndsWith(".log")))
+            {
+                File.Copy(file, Path.Combine(downloader, Path.GetFileName(file)));
+            }
+
+            string config = Path.Combine(downloader, "Downloader.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace(DotNetInstaller, dotNetInstaller));
+            File.Copy(Stub("Installer"), Path.Combine(content, dotNetInstaller));
+            PackMsi(Path.Combine(content, "BelvoTo.msi"), msiExitCode, Stub("Communicator"), Stub("Communicator", "Common.dll"));
+            File.WriteAllText(Path.Combine(content, "installer.json"), "{\"downloadUrl\":\"http://127.0.0.1:18080/BelvoTo.msi\",\"version\":\"1.2\"}");
+            File.WriteAllText(Path.Combine(content, "game.json"), "{\"ApkPackageName\":\"com.example.game\",\"AppName\":\"Game\",\"IconUrl\":\"http://127.0.0.1:18080/icon.png\"}");
+            File.WriteAllBytes(Path.Combine(content, "icon.png"), new byte[2048]);
+            server = StartServer(content);
+            return folder;
+        }
+
+        private static Process Start(string folder, string arguments)
+        {
+            var startInfo = new ProcessStartInfo("mono", "Downloader.exe " + arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(folder, "dl") };
+            startInfo.EnvironmentVariables["USERPROFILE"] = Path.Combine(folder, "systemprofile");
+            return Process.Start(startInfo);
+        }
+
+        private static string[] Statuses(ContentServer server) =>
+            server.Find("/api/action?").Select(r => r.Url.Split(new[] { "&status=" }, StringSplitOptions.None)[1].Split('&')[0]).ToArray();
+
+        [Fact]
+        public void AQuietRunInstallsStartsTheAppAndIsMirroredByASecondWindow()
+        {
+            string folder = Deploy(DotNetInstaller, 0, out var server);
+            string appData = Path.Combine(folder, "appdata");
+            try
+            {
+                using (var quiet = Start(folder, $"-q \"-app={appData}\""))
+                {
+                    Assert.True(WaitFor(() => server.Find("/game.json").Count > 0));
+                    using (var second = Start(folder, "-q"))
+                    using (var mirror = Start(folder, ""))
+                    {
+                        Assert.True(quiet.WaitForExit(120000));
+                        Assert.True(second.WaitForExit(30000));
+                        Assert.True(mirror.WaitForExit(30000));
+                    }
+                }
+
+                // Initialization, silent mode, already running, .NET and MSI installed, Communicator, finished.
+                Assert.Empty(new[] { "22", "48", "50", "57", "2", "31", "51" }.Except(Statuses(server)));
+                Assert.Contains(Path.Combine(appData, "game.json"), File.ReadAllText(Path.Combine(folder, "dl", "BelvoTo", "Communicator.log")));
+                Assert.Contains("<string>mono", File.ReadAllText(Path.Combine(appData, "UninstallData.xml")));
+                Assert.Contains("The mirrored Downloader has ended.", File.ReadAllText(Path.Combine(folder, "dl", "Downloader.log")));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailedDotNetAndMsiInstallsEndTheRunWithoutTheApp()
+        {
+            string folder = Deploy("NDP451_7.exe", 3, out var server);
+            try
+            {
+                using (var quiet = Start(folder, "-q"))
+                {
+                    Assert.True(quiet.WaitForExit(120000));
+                }
+
+                Assert.True(WaitFor(() => server.Find("/api/msilog?").Count == 1));
+                Assert.Empty(new[] { "22", "58", "20" }.Except(Statuses(server)));
+                Assert.DoesNotContain("31", Statuses(server));
+                Assert.DoesNotContain("51", Statuses(server));
+                Assert.False(File.Exists(Path.Combine(folder, "dl", "BelvoTo", "Communicator.log")));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheDotNetDialogLinkOpensDotNetUrlAsTheDesktopUser()
+        {
+            // There is no cmd.exe here to run, so the log tells what the link started.
+            var memory = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(memory);
+            using (var dialog = new FormDotNetInstall())
+            {
+                var link = (LinkLabel)dialog.Controls["llbDownloadLink"];
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                Assert.Equal(DialogResult.OK, dialog.DialogResult);
+            }
+
+            Assert.Contains(memory.GetEvents(), e => e.RenderedMessage ==
+                @"Start 'C:\Windows\System32\cmd.exe' with arguments ' /c start """" ""http://127.0.0.1:18080/dotnet.html""' as the desktop user.");
+        }
+    }
+}
