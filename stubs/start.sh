@@ -20,7 +20,6 @@ server)
     cd "$RUN/content"
     mono "$(bin stubs/msiexec)/msiexec.exe" --pack BelvoTo.msi "${1:-0}" "$(bin stubs/Communicator)/Communicator.exe" "$(bin stubs/Communicator)/Common.dll"
     cp "$(bin stubs/Installer)/Installer.exe" NDP451-KB2858728-x86-x64-AllOS-ENU.exe
-    cp "$(bin stubs/Installer)/Installer.exe" ThirdPartySetup.exe
     echo '{"downloadUrl":"http://127.0.0.1:18080/BelvoTo.msi","downloadUrlx86":"http://127.0.0.1:18080/BelvoTo.msi","version":"1.2.0"}' > installer.json
     echo '{"ApkPackageName":"com.example.game","AppName":"Example Game","IconUrl":"http://127.0.0.1:18080/icon.png","GoogleAnalyticsId":"UA-1"}' > game.json
     sed 's/Example Game/Common App Game/' game.json > web/app1/game.json
