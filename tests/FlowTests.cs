@@ -49,9 +49,6 @@ namespace Tests
             return Process.Start(startInfo);
         }
 
-        private static string[] Statuses(ContentServer server) =>
-            server.Find("/api/action?").Select(r => r.Url.Split(new[] { "&status=" }, StringSplitOptions.None)[1].Split('&')[0]).ToArray();
-
         [Fact]
         public void AQuietRunInstallsStartsTheAppAndIsMirroredByASecondWindow()
         {

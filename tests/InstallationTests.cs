@@ -65,8 +65,7 @@ namespace Tests
 
                 Assert.True(WaitFor(() => server.Find("/api/msilog?hwid=" + hwid).Count == 1 && server.Find("/api/dotnetInstall?hwid=" + hwid).Count == 1 && server.Find("status=20&").Count == 1));
                 Assert.Contains("Installation completed with status: 3", server.Find("/api/msilog?hwid=" + hwid).Single().BodyText);
-                var statuses = server.Find("/api/action?hwid=" + hwid).Select(r => r.Url.Split(new[] { "&status=" }, StringSplitOptions.None)[1].Split('&')[0]).ToList();
-                Assert.Equal(new[] { "1", "1", "2", "20", "56", "58", "62", "64" }, statuses.OrderBy(s => s, StringComparer.Ordinal));
+                Assert.Equal(new[] { "1", "1", "2", "20", "56", "58", "62", "64" }, Statuses(server, "/api/action?hwid=" + hwid).OrderBy(s => s, StringComparer.Ordinal));
             }
             finally
             {

@@ -75,6 +75,12 @@ namespace Tests
             return path;
         }
 
+        /// <summary>
+        /// The statuses of the actions the server received.
+        /// </summary>
+        public static string[] Statuses(ContentServer server, string urlPart = "/api/action?") =>
+            server.Find(urlPart).Select(r => r.Url.Split(new[] { "&status=" }, StringSplitOptions.None)[1].Split('&')[0]).ToArray();
+
         public static bool WaitFor(Func<bool> condition, int milliseconds = 30000)
         {
             var stopwatch = Stopwatch.StartNew();

@@ -87,7 +87,8 @@ namespace Downloader
 
         public void StartWork()
         {
-            IntPtr handle = Handle;
+            // The handle must exist before the work thread marshals to it, shown or not.
+            CreateHandle();
             new Thread(Work) { IsBackground = true }.Start();
         }
 
@@ -109,7 +110,7 @@ namespace Downloader
                 {
                 }
 
-                progressBar.Value = Math.Max(0, Math.Min(100, mirroredDownloader.GetProgressValue()));
+                SetProgress(mirroredDownloader.GetProgressValue());
                 ProgressStatus = mirroredDownloader.GetProgressStatus();
                 lblStatus.Text = mirroredDownloader.GetStatusText();
                 lblSpeed.Text = speedText = mirroredDownloader.GetDownloadSpeedText();
