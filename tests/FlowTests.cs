@@ -42,9 +42,9 @@ namespace Tests
             return folder;
         }
 
-        private static Process Start(string folder, string arguments)
+        private static Process Start(string folder, string arguments, string runtime = "mono")
         {
-            var startInfo = new ProcessStartInfo("mono", "Downloader.exe " + arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(folder, "dl") };
+            var startInfo = new ProcessStartInfo(runtime, "Downloader.exe " + arguments) { UseShellExecute = false, WorkingDirectory = Path.Combine(folder, "dl") };
             startInfo.EnvironmentVariables["USERPROFILE"] = Path.Combine(folder, "systemprofile");
             return Process.Start(startInfo);
         }
@@ -73,6 +73,37 @@ namespace Tests
                 Assert.Contains(Path.Combine(appData, "game.json"), File.ReadAllText(Path.Combine(folder, "dl", "BelvoTo", "Communicator.log")));
                 Assert.Contains("<string>mono", File.ReadAllText(Path.Combine(appData, "UninstallData.xml")));
                 Assert.Contains("The mirrored Downloader has ended.", File.ReadAllText(Path.Combine(folder, "dl", "Downloader.log")));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void ACommonAppWithoutItsGameJsonRunsOnTheDefaultJson()
+        {
+            string folder = Deploy(DotNetInstaller, 0, out var server);
+            string appData = Path.Combine(folder, "appdata");
+            string config = Path.Combine(folder, "dl", "Downloader.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("\"CommonApp\" value=\"false\"", "\"CommonApp\" value=\"true\"").Replace(":18080/game.json", ":18080/{Source}/{AppId}/game.json"));
+            File.Copy(Path.Combine(folder, "content", "game.json"), Path.Combine(folder, "content", "default.json"));
+
+            // Under Mono the main module, whose name the Downloader reads, is the runtime.
+            string exe = Path.Combine(folder, "dl", "Racer_app2_web_77.exe");
+            File.Copy("/usr/bin/mono-sgen", exe);
+            Run("chmod", $"+x \"{exe}\"");
+            try
+            {
+                using (var quiet = Start(folder, $"-q \"-app={appData}\"", exe))
+                {
+                    Assert.True(quiet.WaitForExit(120000));
+                }
+
+                Assert.Single(server.Find("/web/app2/game.json"));
+                Assert.Contains("51", Statuses(server));
+                Assert.Contains(Path.Combine(appData, "default.json"), File.ReadAllText(Path.Combine(folder, "dl", "BelvoTo", "Communicator.log")));
+                Assert.Contains("Racer_app2_web_77.exe", File.ReadAllText(Path.Combine(appData, "UninstallData.xml")));
             }
             finally
             {

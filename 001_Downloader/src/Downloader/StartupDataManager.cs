@@ -241,8 +241,8 @@ namespace Downloader
                     if (startupData.IsCommonApp && !string.IsNullOrEmpty(startupData.DefaultUrl) &&
                         ex.Status == WebExceptionStatus.ProtocolError && typeof(T).Name == "ApplicationData")
                     {
-                        // jsonFile stays reassigned for any later iteration.
-                        jsonFile = Path.Combine(startupData.LocalAppDataPath, Path.GetFileName(startupData.DefaultUrl));
+                        // jsonFile stays reassigned for any later iteration, and the rest of the run reads the game JSON from it.
+                        jsonFile = startupData.GameJsonFilePath = Path.Combine(startupData.LocalAppDataPath, Path.GetFileName(startupData.DefaultUrl));
                         applicationData = ReadApplicationData<T>(startupData.DefaultUrl, jsonFile);
                     }
                     else
