@@ -37,7 +37,10 @@ namespace Tests
                 Assert.Contains("status=22&instId=install-1", server.Find("/api/action?hwid=" + hwid).Single().Url);
                 Assert.Contains("apkPackageName=com.example", server.Find("/api/action?hwid=" + hwid).Single().Url);
                 Assert.Contains("boom", Uri.UnescapeDataString(server.Find("/api/exception").Single(r => r.BodyText.Contains(hwid)).BodyText));
-                Assert.Contains("&os=Unix", server.Find("/api/sysinfo").Single(r => r.BodyText.Contains(hwid)).BodyText);
+                string sysInfo = server.Find("/api/sysinfo").Single(r => r.BodyText.Contains(hwid)).BodyText;
+                Assert.Contains("&os=Unix", sysInfo);
+                Assert.Matches("&cpuUsage=[0-9]+&", sysInfo);
+                Assert.Matches("&ram=[0-9]+&ramFree=[0-9]+&", sysInfo);
                 Assert.Contains("MSI log text", server.Find("/api/msilog?hwid=" + hwid).Single().BodyText);
                 byte[] zip = server.Find("/api/dotnetInstall?hwid=" + hwid).Single().Body;
                 Assert.Contains("PK\u0003\u0004", Encoding.ASCII.GetString(zip));

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;
 
 namespace Common.Utils
@@ -49,6 +52,18 @@ namespace Common.Utils
             OSArchitecture = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit";
             HDDFreeSpace = new DriveInfo(Path.GetPathRoot(Path.GetTempPath())).AvailableFreeSpace.ToString();
             IsVirtualizationEnabled = Utility.IsVirtualizationEnabled(installPath);
+
+            var computer = new ComputerInfo();
+            RAM = computer.TotalPhysicalMemory.ToString();
+            RAMFree = computer.AvailablePhysicalMemory.ToString();
+
+            // The first sample of a rate counter is always 0, so the usage is the second, a second later.
+            using (var processorTime = new PerformanceCounter("Processor", "% Processor Time", "_Total"))
+            {
+                processorTime.NextValue();
+                Thread.Sleep(1000);
+                CPUUsage = processorTime.NextValue().ToString("0");
+            }
 
             using (var processor = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0"))
             {
