@@ -10,8 +10,12 @@ ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 RUN="$ROOT/run"
 bin() { echo "$ROOT/$1/bin/Debug/net48"; }
 [ -f "$(bin 001_Downloader)/Downloader.exe" ] || dotnet build "$ROOT/tests/Tests.csproj" -v q -nologo >&2
-export USERPROFILE="$RUN/profile/systemprofile" PATH="$(bin stubs/msiexec):$PATH"
-mkdir -p "$USERPROFILE"
+# cmd.exe's stand-in is found on PATH by DalvaTor and opens URLs in the Browser stand-in ($BROWSER).
+export USERPROFILE="$RUN/profile/systemprofile" PATH="$(bin stubs/msiexec):$RUN/cmd:$PATH" BROWSER="mono $(bin stubs/Browser)/Browser.exe"
+mkdir -p "$USERPROFILE" "$RUN/cmd" && cp "$ROOT/stubs/cmd/cmd" "$RUN/cmd/cmd.exe"
+# Mono starts C:\Windows\System32\cmd.exe from the working directory when it holds both the file of that
+# name and C:/Windows/System32/cmd.exe.
+windows_cmd() { mkdir -p C:/Windows/System32 && cp "$RUN/cmd/cmd.exe" C:/Windows/System32/ && cp "$RUN/cmd/cmd.exe" 'C:\Windows\System32\cmd.exe'; }
 command="$1"
 shift || true
 case "$command" in
@@ -28,22 +32,26 @@ server)
     echo '<html><body>.NET Framework 4.5.1</body></html>' > dotnet.html
     exec mono "$(bin stubs/ContentServer)/ContentServer.exe" "$RUN/content" 18080 "$RUN/requests.log" ;;
 downloader)
-    mkdir -p "$RUN/downloader" && cp "$(bin 001_Downloader)"/*.{exe,dll,config} "$RUN/downloader/"
-    cd "$RUN/downloader"
+    # Copied when the build is newer, so a Downloader.exe.config edited in run/downloader stays.
+    mkdir -p "$RUN/downloader" && cp -u "$(bin 001_Downloader)"/*.{exe,dll,config} "$RUN/downloader/"
+    cd "$RUN/downloader" && windows_cmd
     exec xvfb-run -a mono Downloader.exe "$@" ;;
 commonapp)
     # Under Mono the process's main module is the runtime, so the runtime is copied under the name.
     name="$1"
     shift
     mkdir -p "$RUN/commonapp" && cp "$(bin 001_Downloader)"/*.{exe,dll,config} "$RUN/commonapp/" && cp "$(readlink -f "$(which mono)")" "$RUN/commonapp/$name.exe"
-    cd "$RUN/commonapp"
+    cd "$RUN/commonapp" && windows_cmd
     sed -i -e 's|"CommonApp" value="false"|"CommonApp" value="true"|' -e 's|:18080/game.json|:18080/{Source}/{AppId}/game.json|' Downloader.exe.config
     exec xvfb-run -a "./$name.exe" Downloader.exe "$@" ;;
 dalvator)
     cd "$(bin 002_Common/src/DalvaTor)"
     exec xvfb-run -a mono-service --no-daemon -l:"$RUN/dalvator.lock" DalvaTor.exe "$@" ;;
 service)
-    exec mono "$(bin stubs/ServiceHost)/ServiceHost.exe" "$(bin 002_Common/src/DalvaTor)/DalvaTor.exe" "$@" ;;
+    # In a session of its own, whose programs (the Downloader that OnStart starts) keep the display till they end.
+    cd "$RUN"
+    exec xvfb-run -a setsid -w bash -c 'mono "$@"; while pgrep -s 0 mono > /dev/null; do sleep 1; done' service \
+        "$(bin stubs/ServiceHost)/ServiceHost.exe" "$(bin 002_Common/src/DalvaTor)/DalvaTor.exe" "$@" ;;
 *)
     sed -n '2,8p' "$0"
     exit 2 ;;

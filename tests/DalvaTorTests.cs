@@ -131,6 +131,15 @@ namespace Tests
             {
                 Registry.ClassesRoot.DeleteSubKeyTree("TestsBrowserURL");
             }
+
+            // With no default browser registered, cmd.exe's start hands the URL to the desktop's browser.
+            string desktopBrowser = Script(folder, "desktopBrowser");
+            Cmd(folder, desktopBrowser);
+            host = new Host();
+            host.Start(start[0], start[3], "--silentMode=InstallAppWeb");
+            host.Command(129);
+            Assert.True(WaitFor(() => Output(desktopBrowser) != null));
+            Assert.Equal("http://127.0.0.1/welcome?a=1", Output(desktopBrowser));
         }
     }
 }

@@ -135,21 +135,29 @@ namespace Tests
         }
 
         [Fact]
-        public void TheDotNetDialogLinkOpensDotNetUrlAsTheDesktopUser()
+        public void TheDotNetDialogLinkOpensDotNetUrlInTheDefaultBrowser()
         {
-            // There is no cmd.exe here to run, so the log tells what the link started.
-            var memory = new log4net.Appender.MemoryAppender();
-            log4net.Config.BasicConfigurator.Configure(memory);
-            using (var dialog = new FormDotNetInstall())
+            string folder = NewFolder();
+            string browser = Script(folder, "browser");
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Cmd(folder, browser);
+            try
             {
-                var link = (LinkLabel)dialog.Controls["llbDownloadLink"];
-                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-                Assert.Equal(DialogResult.OK, dialog.DialogResult);
+                using (var dialog = new FormDotNetInstall())
+                {
+                    var link = (LinkLabel)dialog.Controls["llbDownloadLink"];
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                    Assert.Equal(DialogResult.OK, dialog.DialogResult);
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
             }
 
-            Assert.Contains(memory.GetEvents(), e => e.RenderedMessage ==
-                @"Start 'C:\Windows\System32\cmd.exe' with arguments ' /c start """" ""http://127.0.0.1:18080/dotnet.html""' as the desktop user.");
+            Assert.True(WaitFor(() => Output(browser) != null));
+            Assert.Equal("http://127.0.0.1:18080/dotnet.html", Output(browser));
         }
     }
 }

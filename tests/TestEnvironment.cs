@@ -53,6 +53,23 @@ namespace Tests
             return path;
         }
 
+        /// <summary>
+        /// Puts cmd.exe's stand-in in FOLDER, where Mono finds it as C:\Windows\System32\cmd.exe when
+        /// FOLDER is the working directory and as cmd.exe on PATH, and makes BROWSER the default browser.
+        /// </summary>
+        public static string Cmd(string folder, string browser)
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "C:", "Windows", "System32"));
+            foreach (string name in new[] { "cmd.exe", @"C:\Windows\System32\cmd.exe", Path.Combine("C:", "Windows", "System32", "cmd.exe") })
+            {
+                File.Copy(Path.Combine(Root, "stubs", "cmd", "cmd"), Path.Combine(folder, name));
+            }
+
+            Environment.SetEnvironmentVariable("BROWSER", browser);
+            Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            return folder;
+        }
+
         public static string Output(string script) => File.Exists(script + ".out") ? File.ReadAllText(script + ".out").Trim() : null;
 
         public static Process Run(string file, string arguments, string workingDirectory = null, bool wait = true)

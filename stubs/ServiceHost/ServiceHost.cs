@@ -1,6 +1,6 @@
 // Stand-in for the Windows service manager's custom commands and shutdown, which mono-service
 // lacks: loads the service exe with its own .config, creates its service, calls OnStart with the
-// given arguments, then OnCustomCommand(128|129) or OnShutdown, and OnStop.
+// given arguments, then OnCustomCommand(128|129), or OnShutdown when the service's CanShutdown asks for it.
 // Usage: mono ServiceHost.exe SERVICE.exe 128|129|shutdown [start arguments...]
 using System;
 using System.IO;
@@ -26,7 +26,11 @@ namespace Stubs
             var instance = (ServiceBase)Activator.CreateInstance(serviceType);
 
             Call(instance, "OnStart", new object[] { args.Skip(2).ToArray() });
-            if (args[1] == "shutdown")
+            if (args[1] == "shutdown" && !instance.CanShutdown)
+            {
+                Console.WriteLine("ServiceHost: shutdown was not asked for (CanShutdown is false).");
+            }
+            else if (args[1] == "shutdown")
             {
                 Call(instance, "OnShutdown");
             }

@@ -625,6 +625,7 @@ namespace DalvaTor
         {
             components = new System.ComponentModel.Container();
             this.ServiceName = "Service1";
+            this.CanShutdown = true;
         }
     }
 }
