@@ -26,17 +26,17 @@ namespace Stubs
             var instance = (ServiceBase)Activator.CreateInstance(serviceType);
 
             Call(instance, "OnStart", new object[] { args.Skip(2).ToArray() });
-            if (args[1] == "shutdown" && !instance.CanShutdown)
+            if (args[1] != "shutdown")
             {
-                Console.WriteLine("ServiceHost: shutdown was not asked for (CanShutdown is false).");
+                Call(instance, "OnCustomCommand", int.Parse(args[1]));
             }
-            else if (args[1] == "shutdown")
+            else if (instance.CanShutdown)
             {
                 Call(instance, "OnShutdown");
             }
             else
             {
-                Call(instance, "OnCustomCommand", int.Parse(args[1]));
+                Console.WriteLine("ServiceHost: shutdown was not asked for (CanShutdown is false).");
             }
         }
 
