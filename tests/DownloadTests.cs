@@ -1,11 +1,17 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Common.Objects;
 using Common.StatisticsMessaging;
 using Common.Utils;
 using Downloader;
 using Downloader.Cytarex;
 using Downloader.Objects;
+using log4net;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using Xunit;
 using static Tests.TestEnvironment;
 
@@ -50,6 +56,65 @@ namespace Tests
             }
             finally
             {
+                server.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Holds the logging thread (and no other) for two seconds at a line that holds the text, as
+        /// a slow step would.
+        /// </summary>
+        private class SlowLine : IAppender
+        {
+            public string Text;
+
+            public string Name { get; set; }
+
+            public void Close()
+            {
+            }
+
+            public void DoAppend(LoggingEvent loggingEvent)
+            {
+                if (loggingEvent.RenderedMessage.Contains(Text))
+                {
+                    Thread.Sleep(2000);
+                }
+            }
+        }
+
+        [Fact]
+        public void AFileThatCompletesBeforeTheQueueIsBuiltIsReportedOnce()
+        {
+            string folder = NewFolder();
+            File.WriteAllBytes(Path.Combine(folder, "ndp.exe"), new byte[1000]);
+            string local = NewFolder();
+            string gameJson = Path.Combine(local, "game.json");
+            File.WriteAllText(gameJson, "{}");
+            var server = StartServer(folder);
+            var root = ((Hierarchy)LogManager.GetRepository()).Root;
+            var slowLine = new SlowLine { Text = "already exists" };
+            root.AddAppender(slowLine);
+            root.Repository.Configured = true;
+            try
+            {
+                var stats = new Statistics("http://127.0.0.1:18080/api", "1.0", "Windows", "Downloader", "download-test", "install");
+                var envData = new EnvironmentData { SysInfo = new SysInfo(Path.GetTempPath()) { HasDotNetFramework451 = false } };
+                var startupData = new StartupData { RetryCount = 3, GameJsonUrl = "http://127.0.0.1:18080/game.json", GameJsonFilePath = gameJson, LocalAppDataPath = local };
+                var manager = new DownloadManager(stats, startupData, envData, new ApplicationData(), null, null, "http://127.0.0.1:18080/ndp.exe");
+                int completions = 0;
+                manager.DownloadCompleted += (s, e) => Interlocked.Increment(ref completions);
+
+                // The .NET installer arrives while the existing game JSON's line is logged.
+                manager.StartDownloadAsync();
+                Assert.True(WaitFor(() => completions > 0, 5000));
+                Thread.Sleep(500);
+                Assert.Equal(1, completions);
+                manager.WaitDownloadComplete(new DownloadManager.DownloadManagerWaitHandle());
+            }
+            finally
+            {
+                root.RemoveAppender(slowLine);
                 server.Stop();
             }
         }

@@ -66,6 +66,28 @@ namespace Tests
                 Assert.True(WaitFor(() => server.Find("/api/msilog?hwid=" + hwid).Count == 1 && server.Find("/api/dotnetInstall?hwid=" + hwid).Count == 1 && server.Find("status=20&").Count == 1));
                 Assert.Contains("Installation completed with status: 3", server.Find("/api/msilog?hwid=" + hwid).Single().BodyText);
                 Assert.Equal(new[] { "1", "1", "2", "20", "56", "58", "62", "64" }, Statuses(server, "/api/action?hwid=" + hwid).OrderBy(s => s, StringComparer.Ordinal));
+
+                // Like Windows Installer, this msiexec fails while another one runs; an installer that
+                // can't be started ends as -1.
+                completed.Clear();
+                string busy = Path.Combine(folder, "busy");
+                Script(folder, "msiexec", $"[ -e '{busy}' ] && exit 1\ntouch '{busy}'; sleep 1; rm '{busy}'");
+                string path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
+                try
+                {
+                    var third = newQueue(true);
+                    third.Add(item(PackMsi(Path.Combine(folder, "first.msi"), 0), "", InstallData.DownloadFileType.Msi));
+                    third.Add(item(PackMsi(Path.Combine(folder, "second.msi"), 0), "", InstallData.DownloadFileType.Msi));
+                    third.Add(item(Path.Combine(folder, "missing.exe"), "", InstallData.DownloadFileType.ThirdPartySoftware));
+                    third.ExecuteInstallation(7, false);
+                    Assert.True(allInstalled.WaitOne(30000));
+                    Assert.Equal(new[] { "Msi 0", "Msi 0", "ThirdPartySoftware -1" }, completed.OrderBy(c => c));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
             }
             finally
             {

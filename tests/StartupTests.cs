@@ -29,7 +29,7 @@ namespace Tests
             Assert.Equal("http://127.0.0.1:18080/game.json", data.GameJsonUrl);
             Assert.Equal(Path.Combine("/x/app", "game.json"), data.GameJsonFilePath);
             Assert.Null(data.PlaystoreJsonFilePath);
-            Assert.Equal(5000, data.RetryCount);
+            Assert.Equal(5, data.RetryCount);
             Assert.Equal("InstallAppRun", data.SilentMode);
 
             StartupData defaults = StartupDataManager.ParseStartupArgs(new string[0]);

@@ -26,7 +26,7 @@ namespace Tests
             var server = StartServer(folder);
             try
             {
-                var stats = new Statistics("http://127.0.0.1:18080/api", "1.0", "Windows", "Downloader", hwid, "install-1") { ApkPackageName = "com.example" };
+                var stats = new Statistics("http://127.0.0.1:18080/api", "1.0", "Windows", "Downloader", hwid, "install-1") { ApkPackageName = "com.example", SourceUrl = "http://127.0.0.1/page?a=1&b=2" };
                 stats.ActionLog(Status.DownloaderInitialization);
                 stats.SendException(new InvalidOperationException("boom"));
                 stats.SendSysInfo(new SysInfo(folder));
@@ -36,6 +36,8 @@ namespace Tests
                 Assert.True(WaitFor(() => server.Find("/api/dotnetInstall?hwid=" + hwid).Count == 1 && server.Find("/loggly/").Count(r => r.BodyText.Contains(hwid)) == 4));
                 Assert.Contains("status=22&instId=install-1", server.Find("/api/action?hwid=" + hwid).Single().Url);
                 Assert.Contains("apkPackageName=com.example", server.Find("/api/action?hwid=" + hwid).Single().Url);
+                string sourceUrl = server.Find("/api/action?hwid=" + hwid).Single().Url.Split(new[] { "&sourceUrl=" }, StringSplitOptions.None)[1].Split('&')[0];
+                Assert.Equal("http://127.0.0.1/page?a=1&b=2", Uri.UnescapeDataString(sourceUrl));
                 Assert.Contains("boom", Uri.UnescapeDataString(server.Find("/api/exception").Single(r => r.BodyText.Contains(hwid)).BodyText));
                 string sysInfo = server.Find("/api/sysinfo").Single(r => r.BodyText.Contains(hwid)).BodyText;
                 Assert.Contains("&os=Unix", sysInfo);

@@ -56,9 +56,9 @@ namespace Downloader
             SetBrowserFeatureControlKey("FEATURE_AJAX_CONNECTIONEVENTS", appName, 1);
             SetBrowserFeatureControlKey("FEATURE_ENABLE_CLIPCHILDREN_OPTIMIZATION", appName, 1);
             SetBrowserFeatureControlKey("FEATURE_MANAGE_SCRIPT_CIRCULAR_REFS", appName, 1);
-            SetBrowserFeatureControlKey("FEATURE_DOMSTORAGE ", appName, 1);
-            SetBrowserFeatureControlKey("FEATURE_GPU_RENDERING ", appName, 1);
-            SetBrowserFeatureControlKey("FEATURE_IVIEWOBJECTDRAW_DMLT9_WITH_GDI  ", appName, 0);
+            SetBrowserFeatureControlKey("FEATURE_DOMSTORAGE", appName, 1);
+            SetBrowserFeatureControlKey("FEATURE_GPU_RENDERING", appName, 1);
+            SetBrowserFeatureControlKey("FEATURE_IVIEWOBJECTDRAW_DMLT9_WITH_GDI", appName, 0);
             SetBrowserFeatureControlKey("FEATURE_DISABLE_LEGACY_COMPRESSION", appName, 1);
             SetBrowserFeatureControlKey("FEATURE_LOCALMACHINE_LOCKDOWN", appName, 0);
             SetBrowserFeatureControlKey("FEATURE_BLOCK_LMZ_OBJECT", appName, 0);
@@ -74,7 +74,7 @@ namespace Downloader
             SetBrowserFeatureControlKey("FEATURE_WEBOC_MOVESIZECHILD", appName, 1);
             SetBrowserFeatureControlKey("FEATURE_ADDON_MANAGEMENT", appName, 0);
             SetBrowserFeatureControlKey("FEATURE_WEBSOCKET", appName, 1);
-            SetBrowserFeatureControlKey("FEATURE_WINDOW_RESTRICTIONS ", appName, 0);
+            SetBrowserFeatureControlKey("FEATURE_WINDOW_RESTRICTIONS", appName, 0);
             SetBrowserFeatureControlKey("FEATURE_XMLHTTP", appName, 1);
         }
 
@@ -139,7 +139,12 @@ namespace Downloader
 
         private static bool IsInternetExplorer8()
         {
-            var browserVersion = new WebBrowser().Version.ToString();
+            string browserVersion;
+            using (var browser = new WebBrowser())
+            {
+                browserVersion = browser.Version.ToString();
+            }
+
             log.Debug($"IE version is '{browserVersion}'");
             // Only the major version 8 is detected.
             return browserVersion.StartsWith("8.");

@@ -72,6 +72,11 @@ namespace Downloader
 		/// Mutex'ы отслеживающие событие получения размера файла
 		/// </summary>
 		private WaitHandle[] fileInfoReceivedMutexes;
+
+		/// <summary>
+		/// Set to 1 by the one call that raises DownloadCompleted for the queued files.
+		/// </summary>
+		private int downloadCompletedRaised;
 				
 		/// <summary>
 		/// Событие, возникающее при изменении состояния процесса загрузки файлов
@@ -248,9 +253,8 @@ namespace Downloader
 
 		public void WaitDownloadComplete(DownloadManagerWaitHandle handle)
 		{
-			// handle.Mutexes is null when StartDownloadAsync failed early, and this check then
-			// throws.
-			if (handle != null && handle.Mutexes.Length != 0)
+			// handle.Mutexes is null when StartDownloadAsync failed early; there is nothing to wait for.
+			if (handle?.Mutexes != null && handle.Mutexes.Length != 0)
 				WaitHandle.WaitAll(handle.Mutexes);
 		}
 
@@ -314,15 +318,20 @@ namespace Downloader
                     fileInfoReceivedMutexes = downloads.Values.Select(x => x.FileInfoReceivedMutex).ToArray();
                 }
 
-                // Nothing was queued, so the completion event is raised on a background thread
-                // with an empty list, and the caller still gets a callback.
-                if (mutexes.Length == 0)
+                // Nothing was queued, or every file completed before the array was built (their
+                // handlers then skipped the all-complete check), so the completion event is raised
+                // here on a background thread, and the caller still gets a callback.
+                if (mutexes.Length == 0 || WaitHandle.WaitAll(mutexes, 0) && Interlocked.Exchange(ref downloadCompletedRaised, 1) == 0)
                 {
                     new Thread(() =>
                     {
+                        List<DownloadResult> results;
+                        lock (downloads)
+                            results = downloads.Values.Select(x => x.DownloadResult).ToList();
+
                         DownloadCompleted?.Invoke(this, new DownloadManagerCompletedEventArgs
                         {
-                            Results = new List<DownloadResult>()
+                            Results = results
                         });
                     })
                     {
@@ -424,8 +433,8 @@ namespace Downloader
 				info.Mutex.Set();
 
 				// A zero timeout only tests the state. When the last files finish close together,
-				// more than one call can see all handles set and raise the event again.
-				if (mutexes != null && WaitHandle.WaitAll(mutexes, 0))
+				// more than one call can see all handles set; only the first raises the event.
+				if (mutexes != null && WaitHandle.WaitAll(mutexes, 0) && Interlocked.Exchange(ref downloadCompletedRaised, 1) == 0)
 				{
 					List<DownloadResult> results;
 					lock (downloads)

@@ -120,15 +120,25 @@ namespace Downloader
                                 }
 
                                 log.Debug($"MSI file path: '{msiPath}'.");
+                                // Windows Installer runs one package at a time, so the next MSI
+                                // waits until the running one has completed.
+                                while (isMsiRunning)
+                                {
+                                    Thread.Sleep(100);
+                                }
+
                                 MsiSetup msiSetup = new MsiSetup(installData?.ProcessStartInfo?.FileName, installData?.ProcessStartInfo?.Arguments, isQuietMode);
                                 msiSetup.SetupComplete += MsiSetup_SetupComplete;
-                                msiSetup.StartInstall();
+                                // Set before the start, since the completion that clears it can come
+                                // before StartInstall returns.
                                 isMsiRunning = true;
+                                msiSetup.StartInstall();
                                 this.StartInstall?.Invoke(msiPath, (EventArgs)null);
                                 stats.ActionLog(Status.Start);
                                 // The MSI runs asynchronously; its counter increment happens in
                                 // MsiSetup_SetupComplete, so the loop moves on without waiting and
-                                // may start the next queued item while the MSI is still running.
+                                // may start the next queued installer that is not an MSI while the
+                                // MSI is still running.
                                 continue;
                             }
                             catch (Exception e)
@@ -154,11 +164,12 @@ namespace Downloader
                             // Every dequeued item that is not an MSI, including unknown file
                             // types, is started as a plain process.
                             process.StartInfo = installData?.ProcessStartInfo;
+                            bool started = false;
 
                             try
                             {
                                 log.InfoFormat("Start process: '{0}' with arguments: '{1}'", installData?.ProcessStartInfo?.FileName, installData?.ProcessStartInfo?.Arguments);
-                                process.Start();
+                                started = process.Start();
                             }
                             catch (Exception e)
                             {
@@ -166,9 +177,8 @@ namespace Downloader
                                 stats.SendException(new Exception($"Starting of process: '{process?.StartInfo?.FileName}' with arguments: '{process?.StartInfo?.Arguments}' has error: {e.Message}"));
                             }
 
-                            // If Start threw, the process was never started and WaitForExit below
-                            // throws; that exception reaches the outer catch, ends this thread and
-                            // AllFilesInstalledEvent is never raised.
+                            // If Start threw, the process was never started; it is reported as
+                            // exit code -1 and counted like any other installer.
                             string processFileName = process?.StartInfo?.FileName ?? string.Empty;
 
                             this.StartInstall?.Invoke(processFileName, (EventArgs)null);
@@ -189,8 +199,12 @@ namespace Downloader
 
                             // Blocks this thread, so non-MSI installers run strictly one at a
                             // time.
-                            process?.WaitForExit();
-                            int exitCode = process?.ExitCode ?? -1;
+                            if (started)
+                            {
+                                process.WaitForExit();
+                            }
+
+                            int exitCode = started ? process.ExitCode : -1;
                             installCompleteEventArgs.ExitCode = exitCode;
 
                             this.CompleteInstall?.Invoke(processFileName, installCompleteEventArgs);

@@ -53,10 +53,8 @@ namespace Downloader
                 startupData.DefaultUrl = ConfigurationManager.AppSettings["DefaultUrl"] ?? String.Empty;
                 log.Info($"DefaultUrl: {startupData.DefaultUrl}");
                 int retryCount;
-                // A missing or unparseable value falls back to 5. The stored count is then scaled
-                // by 1000, so 5 becomes 5000 and 3 becomes 3000.
+                // A missing or unparseable value falls back to 5.
                 startupData.RetryCount = int.TryParse(ConfigurationManager.AppSettings["RetryCount"], out retryCount) ? retryCount : 5;
-                startupData.RetryCount *= 1000;
                 log.Info($"RetryCount: {startupData.RetryCount}");
 
                 // SilentMode defaults to "InstallApp" when the key is absent.
@@ -221,7 +219,7 @@ namespace Downloader
             T applicationData = null;
             while (applicationData == null)
             {
-                // Allows RetryCount + 1 counted failures; with the stored 5000 that is 5001.
+                // Allows RetryCount + 1 counted failures; with the default 5 that is 6.
                 if (retry > startupData.RetryCount)
                     return null;
 

@@ -119,6 +119,8 @@ namespace Common.StatisticsMessaging
             }
             catch (Exception ex)
             {
+                // An error status comes as a WebException whose response holds the connection.
+                (ex as WebException)?.Response?.Dispose();
                 // Only a change in the failure text is logged, to avoid flooding the log during
                 // long retry loops.
                 if (lastExceptionMessage != ex.Message)

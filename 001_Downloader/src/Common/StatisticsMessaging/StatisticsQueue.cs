@@ -24,12 +24,12 @@ namespace Common.StatisticsMessaging
 
             try
             {
-                // These values are not escaped, apart from the date; a reserved character in them
-                // would change the query.
+                // The source URL and the date are escaped, so a query of their own stays inside
+                // their values; the other values are sent as they are.
                 string queryParams = "/action?hwid=" + message?.Hwid +
                     "&macAddress=" + message?.MacAddress +
                     "&ipAddressLocal=" + message?.IpAddressLocal +
-                    "&sourceUrl=" + message?.SourceUrl +
+                    "&sourceUrl=" + Uri.EscapeDataString(message?.SourceUrl ?? string.Empty) +
                     "&installDate=" + ISODateString(message.Date) +
                     "&platform=Windows&version=" + message?.Version +
                     $"&virtualization={message?.Virtualization}" +

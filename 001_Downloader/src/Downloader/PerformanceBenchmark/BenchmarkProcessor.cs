@@ -61,6 +61,9 @@ namespace Downloader.PerformanceBenchmark
             if(successfulTestRunsCount == 0)
                 return 0;
 
+            // Only the runs that finished count; the slots after them stay 0.
+            Array.Resize(ref compressedMilliseconds, successfulTestRunsCount);
+
             long result = 0;
             if (compressedMilliseconds.Any(x => compressedMilliseconds.Any(y => Math.Abs(x - y) > 1000)))
             {

@@ -210,9 +210,11 @@ namespace Downloader.CommonProgressing.RemoteDownloaderInfo
         {
             try
             {
-                if (this.channel != null)
+                // A failed call clears the field, but the channel stays registered under its name.
+                IChannel registered = this.channel ?? ChannelServices.GetChannel("DownloaderInfo");
+                if (registered != null)
                 {
-                    ChannelServices.UnregisterChannel(this.channel);
+                    ChannelServices.UnregisterChannel(registered);
                     log.Info("Disconnected from IPC channel.");
                 }
             }
