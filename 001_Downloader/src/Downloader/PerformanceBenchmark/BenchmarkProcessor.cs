@@ -61,7 +61,7 @@ namespace Downloader.PerformanceBenchmark
             if(successfulTestRunsCount == 0)
                 return 0;
 
-            // Only the runs that finished count; the slots after them stay 0.
+            // An exception can end the loop early; only the slots of finished runs count.
             Array.Resize(ref compressedMilliseconds, successfulTestRunsCount);
 
             long result = 0;
