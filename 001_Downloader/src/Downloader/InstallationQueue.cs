@@ -105,7 +105,7 @@ namespace Downloader
                     if (installData != null)
                     {
                         InstallCompleteEventArgs installCompleteEventArgs = new InstallCompleteEventArgs();
-                        if (installData != null && (InstallData.DownloadFileType)installData.FileType == InstallData.DownloadFileType.Msi)
+                        if (installData != null && installData.FileType == InstallData.DownloadFileType.Msi)
                         {
                             try
                             {
@@ -133,7 +133,7 @@ namespace Downloader
                                 // before StartInstall returns.
                                 isMsiRunning = true;
                                 msiSetup.StartInstall();
-                                this.StartInstall?.Invoke(msiPath, (EventArgs)null);
+                                this.StartInstall?.Invoke(msiPath, null);
                                 stats.ActionLog(Status.Start);
                                 // The MSI runs asynchronously; its counter increment happens in
                                 // MsiSetup_SetupComplete, so the loop moves on without waiting and
@@ -181,7 +181,7 @@ namespace Downloader
                             // exit code -1 and counted like any other installer.
                             string processFileName = process?.StartInfo?.FileName ?? string.Empty;
 
-                            this.StartInstall?.Invoke(processFileName, (EventArgs)null);
+                            this.StartInstall?.Invoke(processFileName, null);
 
                             switch (installData?.FileType)
                             {
@@ -281,7 +281,7 @@ namespace Downloader
 
                 // Raised from the background thread with a null sender; handlers that touch
                 // Windows Forms controls must marshal to the UI thread.
-                this.AllFilesInstalledEvent?.Invoke(null, (EventArgs)null);
+                this.AllFilesInstalledEvent?.Invoke(null, null);
             }
             catch (Exception e)
             {
@@ -366,7 +366,7 @@ namespace Downloader
         /// </summary>
         private void SendMsiLogAsync(string logFile)
         {
-            Thread ponyWorkaorund5931 = new Thread((object _) =>
+            Thread sendMsiLogThread = new Thread((object _) =>
             {
                 try
                 {
@@ -417,8 +417,8 @@ namespace Downloader
                     stats.SendException(new Exception("Exception during processing of the MSI installation error. " + ex));
                 }
             });
-            ponyWorkaorund5931.IsBackground = false;
-            ponyWorkaorund5931.Start();
+            sendMsiLogThread.IsBackground = false;
+            sendMsiLogThread.Start();
         }
     }
 }
