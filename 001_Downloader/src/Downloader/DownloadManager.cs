@@ -299,8 +299,8 @@ namespace Downloader
                     AddFileToDownloadIfNotExists(startupData.GameJsonUrl, startupData.GameJsonFilePath, "Application JSON", Status.DownloadJsonBegin, Status.DownloadJsonEnd);
                     // The icon name combines the package name with the extension taken from the
                     // icon URL, e.g. "pkg" and ".png" give "pkg.icon.png".
-                    var iconId = Path.Combine(startupData.LocalAppDataPath, $"{applicationData.ApkPackageName}.icon{Path.GetExtension(applicationData.IconUrl)}");
-                    AddFileToDownloadIfNotExists(applicationData.IconUrl, iconId, "Application icon", Status.DownloadIcoBegin, Status.DownloadIcoEnd);
+                    var iconFilePath = Path.Combine(startupData.LocalAppDataPath, $"{applicationData.ApkPackageName}.icon{Path.GetExtension(applicationData.IconUrl)}");
+                    AddFileToDownloadIfNotExists(applicationData.IconUrl, iconFilePath, "Application icon", Status.DownloadIcoBegin, Status.DownloadIcoEnd);
                 }
 
                 if (playStoreData != null)

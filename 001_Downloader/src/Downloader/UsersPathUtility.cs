@@ -21,8 +21,8 @@ namespace Downloader
             if (current.IsSystem)
                 return string.Empty;
 
-            string[] array = current.Name.Split(new char[] { '\\'});
-            return array[array.Length - 1];
+            string[] nameParts = current.Name.Split(new char[] { '\\'});
+            return nameParts[nameParts.Length - 1];
         }
 
         public static string GetLoggedUserProfilePath()

@@ -66,9 +66,9 @@ namespace Common.Managers
             // throws.
             if (filename[filename.Length - 1] == ')')
             {
-                int num = filename.LastIndexOf('(');
-                if (num >= 0)
-                    return filename.Remove(num, filename.Length - num).Trim();
+                int counterStart = filename.LastIndexOf('(');
+                if (counterStart >= 0)
+                    return filename.Remove(counterStart, filename.Length - counterStart).Trim();
             }
 
             return filename;
