@@ -115,8 +115,7 @@ namespace Downloader
                 int.TryParse(version.ToString().Split('.')[0], out ieVersion);
             }
 
-            uint mode;
-            mode = 11000; // Internet Explorer 11. Webpages are displayed in IE11 edge mode, regardless of the !DOCTYPE directive.
+            uint mode = 11000; // Internet Explorer 11. Webpages are displayed in IE11 edge mode, regardless of the !DOCTYPE directive.
 
             switch (ieVersion)
             {
