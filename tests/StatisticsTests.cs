@@ -36,8 +36,7 @@ namespace Tests
                 Assert.True(WaitFor(() => server.Find("/api/dotnetInstall?hwid=" + hwid).Count == 1 && server.Find("/loggly/").Count(r => r.BodyText.Contains(hwid)) == 4));
                 Assert.Contains("status=22&instId=install-1", server.Find("/api/action?hwid=" + hwid).Single().Url);
                 Assert.Contains("apkPackageName=com.example", server.Find("/api/action?hwid=" + hwid).Single().Url);
-                string sourceUrl = server.Find("/api/action?hwid=" + hwid).Single().Url.Split(new[] { "&sourceUrl=" }, StringSplitOptions.None)[1].Split('&')[0];
-                Assert.Equal("http://127.0.0.1/page?a=1&b=2", Uri.UnescapeDataString(sourceUrl));
+                Assert.Contains("&sourceUrl=" + Uri.EscapeDataString("http://127.0.0.1/page?a=1&b=2") + "&", server.Find("/api/action?hwid=" + hwid).Single().Url);
                 Assert.Contains("boom", Uri.UnescapeDataString(server.Find("/api/exception").Single(r => r.BodyText.Contains(hwid)).BodyText));
                 string sysInfo = server.Find("/api/sysinfo").Single(r => r.BodyText.Contains(hwid)).BodyText;
                 Assert.Contains("&os=Unix", sysInfo);

@@ -323,17 +323,7 @@ namespace Downloader
                 // here on a background thread, and the caller still gets a callback.
                 if (mutexes.Length == 0 || WaitHandle.WaitAll(mutexes, 0) && Interlocked.Exchange(ref downloadCompletedRaised, 1) == 0)
                 {
-                    new Thread(() =>
-                    {
-                        List<DownloadResult> results;
-                        lock (downloads)
-                            results = downloads.Values.Select(x => x.DownloadResult).ToList();
-
-                        DownloadCompleted?.Invoke(this, new DownloadManagerCompletedEventArgs
-                        {
-                            Results = results
-                        });
-                    })
+                    new Thread(RaiseDownloadCompleted)
                     {
                         IsBackground = true
                     }.Start();
@@ -436,14 +426,7 @@ namespace Downloader
 				// more than one call can see all handles set; only the first raises the event.
 				if (mutexes != null && WaitHandle.WaitAll(mutexes, 0) && Interlocked.Exchange(ref downloadCompletedRaised, 1) == 0)
 				{
-					List<DownloadResult> results;
-					lock (downloads)
-						results = downloads.Values.Select(x => x.DownloadResult).ToList();
-
-					DownloadCompleted?.Invoke(this, new DownloadManagerCompletedEventArgs
-					{
-						Results = results
-					});
+					RaiseDownloadCompleted();
 				}
 			}
 			catch (Exception ex)
@@ -451,6 +434,18 @@ namespace Downloader
 				log.Error("Error during download completed", ex);
 				stats.SendException(ex);
 			}
+		}
+
+		private void RaiseDownloadCompleted()
+		{
+			List<DownloadResult> results;
+			lock (downloads)
+				results = downloads.Values.Select(x => x.DownloadResult).ToList();
+
+			DownloadCompleted?.Invoke(this, new DownloadManagerCompletedEventArgs
+			{
+				Results = results
+			});
 		}			
 	}
 }
